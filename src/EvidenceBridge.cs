@@ -1,0 +1,187 @@
+using System.Linq;
+
+namespace BriraRen.K9Sentinel
+{
+    internal sealed class EvidenceCheck
+    {
+        internal EvidenceStatus Status;
+        internal int ReadableFields;
+    }
+
+    internal sealed class StopThePedEvidenceBridge
+    {
+        private readonly System.Collections.Generic.Dictionary<string, System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>>> getters =
+            new System.Collections.Generic.Dictionary<string, System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>>>(System.StringComparer.Ordinal);
+        private static readonly string[] CandidateKeys =
+        {
+            "VehicleSearchItems","vehicleSearchItems","SearchVehicleItems",
+            "VehicleSearchDriver","VehicleSearchPassenger","VehicleSearchTrunk",
+            "SearchDriverItems","SearchPassengerItems","SearchTrunkItems",
+            "DriverSearchItems","PassengerSearchItems","TrunkSearchItems",
+            "vehicleSearchDriverItems","vehicleSearchPassengerItems","vehicleSearchTrunkItems"
+        };
+
+        /// <summary>
+        /// Unavailable means nothing could be read and no alert is given. Ordinary and Narcotics
+        /// need at least one non-empty field.
+        /// </summary>
+        internal EvidenceCheck CheckVehicle(Rage.Vehicle vehicle, Settings config)
+        {
+            EvidenceCheck result = new EvidenceCheck { Status = EvidenceStatus.Unavailable };
+            if (!config.StopThePedEnabled || vehicle == null || !vehicle.IsValid()) return result;
+            try
+            {
+                if (config.PrepareSTPInventoryOnSniff) TryPrepareInventoryViaPublicStpMethod(vehicle, config.EvidenceDebugLog);
+                Rage.MetadataObject md = vehicle.Metadata as Rage.MetadataObject;
+                if (md == null) { Debug(config, "RPH metadata object unavailable."); return result; }
+
+                System.Collections.Generic.HashSet<string> keys = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+                // Ordinal set: keys differing only in case are tried separately, and duplicates
+                // from the three sources are read once.
+                foreach (string key in CandidateKeys) keys.Add(key);
+                foreach (string key in Split(config.EvidenceMetadataKeys)) keys.Add(key);
+                foreach (string name in PublicMetadataNames(md))
+                {
+                    string l = name.ToLowerInvariant();
+                    // A name must mention search or evidence and also item, trunk, driver,
+                    // passenger or inventory; e.g. "VehicleSearchTrunk" qualifies.
+                    if ((l.Contains("search") || l.Contains("evidence")) && (l.Contains("item") || l.Contains("trunk") || l.Contains("driver") || l.Contains("passenger") || l.Contains("inventory"))) keys.Add(name);
+                }
+
+                System.Collections.Generic.List<string> itemTexts = new System.Collections.Generic.List<string>();
+                foreach (string key in keys)
+                {
+                    object value;
+                    if (!md.Contains(key) || !TryRead(md, key, out value)) continue;
+                    string text = ToItemText(value);
+                    if (string.IsNullOrWhiteSpace(text)) continue;
+                    result.ReadableFields++;
+                    itemTexts.Add(text);
+                    Debug(config, "Vehicle evidence metadata key found: " + key + " (value not logged for privacy).");
+                }
+
+                // Zero readable fields stays Unavailable rather than Ordinary, so a missing
+                // inventory never reads as clean.
+                if (result.ReadableFields == 0) { Debug(config, "No accessible vehicle evidence inventory; no K9 alert will be generated."); return result; }
+                result.Status = ContainsConfirmedKeyword(itemTexts, config.NarcoticsKeywords) ? EvidenceStatus.Narcotics : EvidenceStatus.Ordinary;
+                return result;
+            }
+            catch (System.Exception ex)
+            {
+                Debug(config, "Evidence check failed safely: " + ex);
+                // A new result is returned so a partial field count from before the exception is
+                // dropped.
+                return new EvidenceCheck { Status = EvidenceStatus.Unavailable };
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<string> Split(string text)
+        {
+            return (text ?? "").Split(new[] { ',', '|', ';' }, System.StringSplitOptions.RemoveEmptyEntries)
+                .Select(x => x.Trim()).Where(x => x.Length > 0);
+        }
+
+        private static System.Collections.Generic.IEnumerable<string> PublicMetadataNames(Rage.MetadataObject metadata)
+        {
+            try
+            {
+                // Member names come through reflection; any failure yields an empty list, leaving
+                // only the fixed and configured keys.
+                System.Reflection.MethodInfo m = metadata.GetType().GetMethod("GetDynamicMemberNames", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
+                if (m == null) return new string[0];
+                System.Collections.Generic.IEnumerable<string> names = m.Invoke(metadata, null) as System.Collections.Generic.IEnumerable<string>;
+                return names == null ? new string[0] : names.ToArray();
+            }
+            catch { return new string[0]; }
+        }
+
+        private bool TryRead(Rage.MetadataObject metadata, string key, out object value)
+        {
+            value = null;
+            try
+            {
+                System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>> getter;
+                // One dynamic call site is built per key and cached, so repeated sniffs reuse the
+                // binding.
+                if (!getters.TryGetValue(key, out getter))
+                {
+                    getter = System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>>.Create(
+                        Microsoft.CSharp.RuntimeBinder.Binder.GetMember(
+                            Microsoft.CSharp.RuntimeBinder.CSharpBinderFlags.None, key, typeof(StopThePedEvidenceBridge),
+                            new[] { Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null) }));
+                    getters[key] = getter;
+                }
+
+                value = getter.Target(getter, metadata);
+                // A null value counts as unreadable, the same as a missing member.
+                return value != null;
+            }
+            catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { return false; }
+            catch { return false; }
+        }
+
+        private static string ToItemText(object value)
+        {
+            if (value == null) return "";
+            if (value is string) return (string)value;
+            System.Collections.IEnumerable enumerable = value as System.Collections.IEnumerable;
+            if (enumerable != null)
+            {
+                System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>();
+                // Only string items are kept; other element types are ignored.
+                foreach (object item in enumerable) if (item != null && item is string) parts.Add((string)item);
+                return string.Join(", ", parts);
+            }
+            // Values that are neither strings nor collections give "", and the caller skips them.
+            return "";
+        }
+
+        private static bool ContainsConfirmedKeyword(System.Collections.Generic.IEnumerable<string> itemTexts, string keywordList)
+        {
+            string[] keywords = Split(keywordList).Select(x => x.ToLowerInvariant()).ToArray();
+            string negation = @"\b(no|without|negative|empty|odor|odour|smell|scent|residue|trace|traces|used|possibly|suspected|unknown|unidentified)\b";
+            foreach (string raw in itemTexts)
+            {
+                // Tilde-wrapped formatting codes such as ~r~ are replaced by a space before
+                // matching.
+                string lowered = System.Text.RegularExpressions.Regex.Replace(raw, "~[a-zA-Z0-9]+~", " ").ToLowerInvariant();
+                string[] fields = lowered.Split(new[] { ',', ';', '\n', '\r', '|' }, System.StringSplitOptions.RemoveEmptyEntries);
+                foreach (string field in fields)
+                {
+                    string entry = field.Trim();
+                    if (entry.Length == 0) continue;
+                    // Any negating word discards the whole field: "cocaine residue" is skipped,
+                    // while "bag of cocaine" goes on to the keyword test.
+                    if (System.Text.RegularExpressions.Regex.IsMatch(entry, negation) || entry.Contains("not cocaine") || entry.Contains("not heroin")) continue;
+                    foreach (string keyword in keywords)
+                    {
+                        // A keyword must not touch other letters, so "crack" matches "crack pipe"
+                        // but not "crackers". Digits next to it still match.
+                        string pattern = @"(?<![a-z])" + System.Text.RegularExpressions.Regex.Escape(keyword) + @"(?![a-z])";
+                        if (System.Text.RegularExpressions.Regex.IsMatch(entry, pattern)) return true;
+                    }
+                }
+            }
+            // Also reached when the keyword list is empty.
+            return false;
+        }
+
+        private static void TryPrepareInventoryViaPublicStpMethod(Rage.Vehicle vehicle, bool debug)
+        {
+            try
+            {
+                // StopThePed is found by assembly name at run time, so it stays optional and no
+                // compile-time reference is needed.
+                System.Reflection.Assembly assembly = System.AppDomain.CurrentDomain.GetAssemblies()
+                    .FirstOrDefault(a => string.Equals(a.GetName().Name, "StopThePed", System.StringComparison.OrdinalIgnoreCase));
+                System.Type type = assembly == null ? null : assembly.GetType("StopThePed.API.Functions", false);
+                System.Reflection.MethodInfo method = type == null ? null : type.GetMethod("injectVehicleSearchItems", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, new[] { typeof(Rage.Vehicle) }, null);
+                if (method != null) method.Invoke(null, new object[] { vehicle });
+                else if (debug) Rage.Game.LogTrivial("[K9Sentinel Evidence] STP inventory injection API was not found or STP is not loaded.");
+            }
+            catch (System.Exception ex) { if (debug) Rage.Game.LogTrivial("[K9Sentinel Evidence] Optional STP inventory preparation failed: " + ex.Message); }
+        }
+
+        private static void Debug(Settings config, string text) { if (config.EvidenceDebugLog) Rage.Game.LogTrivial("[K9Sentinel Evidence] " + text); }
+    }
+}
