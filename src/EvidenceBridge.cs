@@ -22,8 +22,8 @@ namespace BriraRen.K9Sentinel
         };
 
         /// <summary>
-        /// Unavailable means nothing could be read and no alert is given. Ordinary and Narcotics
-        /// need at least one non-empty field.
+        /// Unavailable means nothing could be read and no alert is given.
+        /// NoNarcoticsInAvailableItems and ConfirmedNarcotics need at least one non-empty field.
         /// </summary>
         internal EvidenceCheck CheckVehicle(Rage.Vehicle vehicle, Settings config)
         {
@@ -60,10 +60,10 @@ namespace BriraRen.K9Sentinel
                     Debug(config, "Vehicle evidence metadata key found: " + key + " (value not logged for privacy).");
                 }
 
-                // Zero readable fields stays Unavailable rather than Ordinary, so a missing
+                // Zero readable fields stays Unavailable rather than NoNarcoticsInAvailableItems, so a missing
                 // inventory never reads as clean.
                 if (result.ReadableFields == 0) { Debug(config, "No accessible vehicle evidence inventory; no K9 alert will be generated."); return result; }
-                result.Status = ContainsConfirmedKeyword(itemTexts, config.NarcoticsKeywords) ? EvidenceStatus.Narcotics : EvidenceStatus.Ordinary;
+                result.Status = ContainsConfirmedKeyword(itemTexts, config.NarcoticsKeywords) ? EvidenceStatus.ConfirmedNarcotics : EvidenceStatus.NoNarcoticsInAvailableItems;
                 return result;
             }
             catch (System.Exception ex)
