@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using Rage;
 using Rage.Native;
+[assembly: Rage.Attributes.Plugin("K9 Sentinel", Description = "Police K9 commanded by voice.", Author = "BriraRen")]
 namespace BriraRen.K9Sentinel
 {
   internal static class EntryPoint
