@@ -90,7 +90,6 @@ namespace Rage
 
         public static void Wait(int milliseconds) { Thread.Sleep(Math.Max(0, milliseconds)); }
         public static void Yield() { Thread.Sleep(1); }
-        public void Abort() { thread.Abort(); thread.Join(2000); }
     }
 
     public sealed class GraphicsEventArgs : EventArgs
