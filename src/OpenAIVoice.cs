@@ -121,7 +121,9 @@ namespace BriraRen.K9Sentinel
             if (string.IsNullOrWhiteSpace(apiKey)) throw new System.InvalidOperationException("Add GroqAPIKey to K9Sentinel.ini or set GROQ_API_KEY.");
             // OR adds TLS 1.2 and keeps any protocols already enabled.
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "https://api.groq.com/openai/v1/audio/transcriptions"))
+            // GROQ_API_URL, when set, points the request at another endpoint of the same API.
+            string url = System.Environment.GetEnvironmentVariable("GROQ_API_URL");
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, string.IsNullOrWhiteSpace(url) ? "https://api.groq.com/openai/v1/audio/transcriptions" : url))
             using (MultipartFormDataContent form = new MultipartFormDataContent())
             using (System.IO.FileStream file = System.IO.File.OpenRead(path))
             using (StreamContent fileBody = new StreamContent(file))

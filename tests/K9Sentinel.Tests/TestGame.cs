@@ -41,7 +41,7 @@ namespace K9Sentinel.Tests
             Game.LocalPlayer.LastVehicle = null;
         }
 
-        public void Dispose() { Console.SetOut(previousOut); }
+        public virtual void Dispose() { Console.SetOut(previousOut); }
 
         protected static Ped Player { get { return Game.LocalPlayer.Character; } }
 
