@@ -36,7 +36,7 @@ namespace Rage
         private static Player player;
 
         public static event EventHandler<GraphicsEventArgs> RawFrameRender;
-        public static Size Resolution { get; set; } = new Size(1280, 720);
+        public static Size Resolution { get; } = new Size(1280, 720);
         public static MouseState Mouse { get; set; } = new MouseState { X = 0.5f, Y = 0.5f };
 
         public static Player LocalPlayer

@@ -85,7 +85,7 @@ namespace Rage
         public float DistanceTo(Vector3 point) { return Position.DistanceTo(point); }
 
         /// <summary>Heading 0 faces +Y and turns anticlockwise, as in the game.</summary>
-        public Vector3 GetOffsetPosition(float right, float front)
+        internal Vector3 GetOffsetPosition(float right, float front)
         {
             double h = Heading * Math.PI / 180.0;
             Vector3 p = Position;

@@ -31,7 +31,7 @@ namespace StpCompanion
             }
         }
 
-        /// <summary>A request whose vehicle no longer exists stays unanswered.</summary>
+        /// <summary>A request whose vehicle (handle and plate) no longer exists stays unanswered.</summary>
         private static void Answer(string request)
         {
             string ack = Path.ChangeExtension(request, ".ack");
@@ -44,7 +44,7 @@ namespace StpCompanion
                 if (equals > 0) values[line.Substring(0, equals)] = line.Substring(equals + 1);
             }
             Func<string, string> value = key => Encoding.UTF8.GetString(Convert.FromBase64String(values[key]));
-            Vehicle vehicle = World.GetAllVehicles().FirstOrDefault(v => v.IsValid() && v.Handle.ToString() == value("Handle"));
+            Vehicle vehicle = World.GetAllVehicles().FirstOrDefault(v => v.IsValid() && v.Handle.ToString() == value("Handle") && v.LicensePlate == value("Plate"));
             if (vehicle == null) return;
             vehicle.Metadata.VehicleSearchDriver = value("Driver");
             vehicle.Metadata.VehicleSearchPassenger = value("Passenger");
