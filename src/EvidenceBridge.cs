@@ -60,8 +60,8 @@ namespace BriraRen.K9Sentinel
                     Debug(config, "Vehicle evidence metadata key found: " + key + " (value not logged for privacy).");
                 }
 
-                // Zero readable fields stays Unavailable rather than NoNarcoticsInAvailableItems, so a missing
-                // inventory never reads as clean.
+                // Zero readable fields stays Unavailable rather than NoNarcoticsInAvailableItems, so
+                // a missing inventory never reads as clean.
                 if (result.ReadableFields == 0) { Debug(config, "No accessible vehicle evidence inventory; no K9 alert will be generated."); return result; }
                 result.Status = ContainsConfirmedKeyword(itemTexts, config.NarcoticsKeywords) ? EvidenceStatus.ConfirmedNarcotics : EvidenceStatus.NoNarcoticsInAvailableItems;
                 return result;
