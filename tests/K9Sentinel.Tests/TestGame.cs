@@ -10,23 +10,34 @@ using Xunit;
 namespace K9Sentinel.Tests
 {
     /// <summary>
-    /// A temporary game folder made the current directory before anything reads BridgeFilePaths,
-    /// a clean world around the player, and the host's printed lines captured.
+    /// A temporary game folder, made the current directory before any test class is built and so
+    /// before anything reads BridgeFilePaths.
     /// </summary>
+    public sealed class GameFolder
+    {
+        internal static string Root;
+
+        public GameFolder()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "k9game_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(Root, "Plugins"));
+            File.WriteAllText(Path.Combine(Root, "RagePluginHook.log"), "");
+            Environment.CurrentDirectory = Root;
+        }
+    }
+
+    [CollectionDefinition("Game")]
+    public sealed class GameCollection : ICollectionFixture<GameFolder> { }
+
+    /// <summary>
+    /// The game folder made current, a clean world around the player, and the host's printed lines captured.
+    /// </summary>
+    [Collection("Game")]
     public abstract class TestGame : IDisposable
     {
-        internal static readonly string Root = MakeRoot();
+        internal static string Root { get { return GameFolder.Root; } }
         private static StringWriter output;
         private readonly TextWriter previousOut = Console.Out;
-
-        private static string MakeRoot()
-        {
-            string root = Path.Combine(Path.GetTempPath(), "k9game_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "Plugins"));
-            File.WriteAllText(Path.Combine(root, "RagePluginHook.log"), "");
-            Environment.CurrentDirectory = root;
-            return root;
-        }
 
         protected TestGame()
         {
