@@ -64,7 +64,7 @@ namespace BriraRen.K9Sentinel
             DateTime now = DateTime.UtcNow;
             // The door popper runs before the dog check so a scheduled door close still completes
             // after the K9 dies or is dismissed; the death and dismiss paths clear only
-            // popReleasePending, never popClosePending.
+            // popReleasePending, never popClosePending, and time the close as the release step would.
             UpdateDoorPopper(now);
             if (dog == null) return;
             if (!dog.IsValid() || dog.IsDead)
@@ -74,12 +74,14 @@ namespace BriraRen.K9Sentinel
                     Game.DisplayNotification("~r~" + DogName + " is down.~s~ Deploy a new K9 when ready.");
                     notifiedDead = true;
                 }
-                // After a death, all vehicle and release state is dropped. A pending door close is
-                // kept so the door can still shut.
+                // After a death, the body is released to the game and all vehicle and release state
+                // is dropped. A pending door close is kept so the door can still shut.
+                if (dog.IsValid()) dog.IsPersistent = false;
                 dog = null;
                 boardingVehicle = null;
                 unloadingVehicle = null;
                 handlerHasSharedVehicle = false;
+                if (popReleasePending) popCloseAt = now.AddSeconds(1);
                 popReleasePending = false;
                 mode = K9Mode.None;
                 return;
@@ -297,6 +299,7 @@ namespace BriraRen.K9Sentinel
             boardingVehicle = null;
             unloadingVehicle = null;
             handlerHasSharedVehicle = false;
+            if (popReleasePending) popCloseAt = DateTime.UtcNow.AddSeconds(1);
             popReleasePending = false;
             searchPoints.Clear();
             mode = K9Mode.None;
@@ -687,7 +690,7 @@ namespace BriraRen.K9Sentinel
             popReleaseAt = DateTime.UtcNow.AddMilliseconds(settings.DoorPopperReleaseDelayMs);
             popCloseAt = DateTime.MinValue;
             popReleasePending = true;
-            // popCloseAt stays MinValue until the release step schedules the close.
+            // popCloseAt stays MinValue until the release step (or a death or dismiss) schedules the close.
             popClosePending = settings.DoorPopperAutoClose;
             Game.DisplaySubtitle("~b~K9 DOOR POPPER~s~ - " + DogName + " deploying to handler.", 2300);
             Game.LogTrivial("[K9Sentinel DoorPopper] Opened door index " + doorIndex + "; release scheduled for " + DogName + ".");
@@ -725,8 +728,9 @@ namespace BriraRen.K9Sentinel
                 else popCloseAt = now.AddSeconds(1);
             }
 
-            // A close is armed only once popCloseAt is set by the release step. The MinValue check
-            // keeps a pending close from shutting the door before the K9 has been told to exit.
+            // A close is armed only once popCloseAt is set by the release step, a death or a dismiss.
+            // The MinValue check keeps a pending close from shutting the door before the K9 has been
+            // told to exit.
             if (!popClosePending || now < popCloseAt || popCloseAt == DateTime.MinValue) return;
             if (popVehicle == null || !popVehicle.IsValid()) { popClosePending = false; popVehicle = null; return; }
             if (Exists && dog.IsInVehicle(popVehicle, false))
