@@ -595,7 +595,8 @@ namespace BriraRen.K9Sentinel
             }
 
             Clear();
-            // A manual or automatic unload replaces any scheduled door release.
+            // A manual or automatic unload replaces any scheduled door release, and times its close.
+            if (popReleasePending) popCloseAt = DateTime.UtcNow.AddSeconds(settings.DoorPopperCloseDelaySeconds);
             popReleasePending = false;
             // With the boarding seat cleared, a later door-popper seat lookup has to scan the
             // vehicle's seats.
@@ -690,7 +691,7 @@ namespace BriraRen.K9Sentinel
             popReleaseAt = DateTime.UtcNow.AddMilliseconds(settings.DoorPopperReleaseDelayMs);
             popCloseAt = DateTime.MinValue;
             popReleasePending = true;
-            // popCloseAt stays MinValue until the release step (or a death or dismiss) schedules the close.
+            // popCloseAt stays MinValue until the release step (or what cancels it) schedules the close.
             popClosePending = settings.DoorPopperAutoClose;
             Game.DisplaySubtitle("~b~K9 DOOR POPPER~s~ - " + DogName + " deploying to handler.", 2300);
             Game.LogTrivial("[K9Sentinel DoorPopper] Opened door index " + doorIndex + "; release scheduled for " + DogName + ".");
@@ -728,9 +729,9 @@ namespace BriraRen.K9Sentinel
                 else popCloseAt = now.AddSeconds(1);
             }
 
-            // A close is armed only once popCloseAt is set by the release step, a death or a dismiss.
-            // The MinValue check keeps a pending close from shutting the door before the K9 has been
-            // told to exit.
+            // A close is armed only once popCloseAt is set by the release step, an unload, a death
+            // or a dismiss. The MinValue check keeps a pending close from shutting the door before
+            // the K9 has been told to exit.
             if (!popClosePending || now < popCloseAt || popCloseAt == DateTime.MinValue) return;
             if (popVehicle == null || !popVehicle.IsValid()) { popClosePending = false; popVehicle = null; return; }
             if (Exists && dog.IsInVehicle(popVehicle, false))
