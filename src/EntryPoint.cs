@@ -198,10 +198,10 @@ namespace BriraRen.K9Sentinel
           if (voiceUI != null)
           {
             voiceUI.UpdateScreenResolution();
-            string draw = voiceUI.PollRenderError();
-            if (draw != null)
+            string renderError = voiceUI.PollRenderError();
+            if (renderError != null)
             {
-              Game.LogTrivial("[K9Sentinel VoiceUI] Disabled due to rendering exception: " + draw);
+              Game.LogTrivial("[K9Sentinel VoiceUI] Disabled due to rendering exception: " + renderError);
               // Changes only the in-memory settings, which a later reload replaces. The ini file
               // is not written here.
               settings.VoiceUIEnabled = false;
@@ -280,12 +280,12 @@ namespace BriraRen.K9Sentinel
       }
 
       // Keyboard editing works whether or not the cursor API is available.
-      float left = (Game.IsKeyDownRightNow(Keys.ShiftKey) || Game.IsKeyDownRightNow(Keys.LShiftKey) || Game.IsKeyDownRightNow(Keys.RShiftKey)) ? 20f : 5f;
+      float nudgeStep = (Game.IsKeyDownRightNow(Keys.ShiftKey) || Game.IsKeyDownRightNow(Keys.LShiftKey) || Game.IsKeyDownRightNow(Keys.RShiftKey)) ? 20f : 5f;
       // Ctrl overrides Shift, so the step is 1 with Ctrl, 20 with Shift only, and 5 otherwise.
-      if (Game.IsKeyDownRightNow(Keys.ControlKey) || Game.IsKeyDownRightNow(Keys.LControlKey) || Game.IsKeyDownRightNow(Keys.RControlKey)) left = 1f;
+      if (Game.IsKeyDownRightNow(Keys.ControlKey) || Game.IsKeyDownRightNow(Keys.LControlKey) || Game.IsKeyDownRightNow(Keys.RControlKey)) nudgeStep = 1f;
       // Opposite arrows cancel out, so Left and Right together give 0.
-      float dx = (Game.IsKeyDownRightNow(Keys.Right) ? left : 0f) - (Game.IsKeyDownRightNow(Keys.Left) ? left : 0f);
-      float dy = (Game.IsKeyDownRightNow(Keys.Down) ? left : 0f) - (Game.IsKeyDownRightNow(Keys.Up) ? left : 0f);
+      float dx = (Game.IsKeyDownRightNow(Keys.Right) ? nudgeStep : 0f) - (Game.IsKeyDownRightNow(Keys.Left) ? nudgeStep : 0f);
+      float dy = (Game.IsKeyDownRightNow(Keys.Down) ? nudgeStep : 0f) - (Game.IsKeyDownRightNow(Keys.Up) ? nudgeStep : 0f);
       if (dx != 0f || dy != 0f) voiceUI.NudgeEdit(dx, dy);
 
       bool plus = Game.IsKeyDownRightNow(Keys.Oemplus) || Game.IsKeyDownRightNow(Keys.Add);

@@ -32,27 +32,27 @@ namespace BriraRen.K9Sentinel
             try
             {
                 if (config.PrepareSTPInventoryOnSniff) TryPrepareInventoryViaPublicStpMethod(vehicle, config.EvidenceDebugLog);
-                Rage.MetadataObject md = vehicle.Metadata as Rage.MetadataObject;
-                if (md == null) { Debug(config, "RPH metadata object unavailable."); return result; }
+                Rage.MetadataObject metadata = vehicle.Metadata as Rage.MetadataObject;
+                if (metadata == null) { Debug(config, "RPH metadata object unavailable."); return result; }
 
                 System.Collections.Generic.HashSet<string> keys = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
                 // Ordinal set: keys differing only in case are tried separately, and duplicates
                 // from the three sources are read once.
                 foreach (string key in CandidateKeys) keys.Add(key);
                 foreach (string key in Split(config.EvidenceMetadataKeys)) keys.Add(key);
-                foreach (string name in PublicMetadataNames(md))
+                foreach (string name in PublicMetadataNames(metadata))
                 {
-                    string l = name.ToLowerInvariant();
+                    string lowerName = name.ToLowerInvariant();
                     // A name must mention search or evidence and also item, trunk, driver,
                     // passenger or inventory; e.g. "VehicleSearchTrunk" qualifies.
-                    if ((l.Contains("search") || l.Contains("evidence")) && (l.Contains("item") || l.Contains("trunk") || l.Contains("driver") || l.Contains("passenger") || l.Contains("inventory"))) keys.Add(name);
+                    if ((lowerName.Contains("search") || lowerName.Contains("evidence")) && (lowerName.Contains("item") || lowerName.Contains("trunk") || lowerName.Contains("driver") || lowerName.Contains("passenger") || lowerName.Contains("inventory"))) keys.Add(name);
                 }
 
                 System.Collections.Generic.List<string> itemTexts = new System.Collections.Generic.List<string>();
                 foreach (string key in keys)
                 {
                     object value;
-                    if (!md.Contains(key) || !TryRead(md, key, out value)) continue;
+                    if (!metadata.Contains(key) || !TryRead(metadata, key, out value)) continue;
                     string text = ToItemText(value);
                     if (string.IsNullOrWhiteSpace(text)) continue;
                     result.ReadableFields++;
@@ -87,9 +87,9 @@ namespace BriraRen.K9Sentinel
             {
                 // Member names come through reflection; any failure yields an empty list, leaving
                 // only the fixed and configured keys.
-                System.Reflection.MethodInfo m = metadata.GetType().GetMethod("GetDynamicMemberNames", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
-                if (m == null) return new string[0];
-                System.Collections.Generic.IEnumerable<string> names = m.Invoke(metadata, null) as System.Collections.Generic.IEnumerable<string>;
+                System.Reflection.MethodInfo method = metadata.GetType().GetMethod("GetDynamicMemberNames", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
+                if (method == null) return new string[0];
+                System.Collections.Generic.IEnumerable<string> names = method.Invoke(metadata, null) as System.Collections.Generic.IEnumerable<string>;
                 return names == null ? new string[0] : names.ToArray();
             }
             catch { return new string[0]; }

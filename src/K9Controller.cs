@@ -829,10 +829,10 @@ namespace BriraRen.K9Sentinel
                 // 55–100 % of SearchRadius. For example, a 20 m radius gives points 11–20 m out,
                 // all at the K9's current height.
                 double angle = (Math.PI * 2 * i / 5) + random.NextDouble() * 0.5;
-                float dist = settings.SearchRadius * (0.55f + (float)random.NextDouble() * 0.45f);
+                float distance = settings.SearchRadius * (0.55f + (float)random.NextDouble() * 0.45f);
                 searchPoints.Add(new Vector3(
-                    center.X + (float)Math.Cos(angle) * dist,
-                    center.Y + (float)Math.Sin(angle) * dist, center.Z));
+                    center.X + (float)Math.Cos(angle) * distance,
+                    center.Y + (float)Math.Sin(angle) * distance, center.Z));
             }
             searchIndex = 0;
             nextMove = DateTime.MinValue;
@@ -873,12 +873,12 @@ namespace BriraRen.K9Sentinel
 
         private Vehicle NearestVehicle()
         {
-            Vehicle best = null; float dist = 16f;
-            foreach (Vehicle v in Handler.GetNearbyVehicles(16))
+            Vehicle best = null; float bestDistance = 16f;
+            foreach (Vehicle nearby in Handler.GetNearbyVehicles(16))
             {
-                if (v == null || !v.IsValid()) continue;
-                float d = v.DistanceTo(Handler);
-                if (d < dist) { dist = d; best = v; }
+                if (nearby == null || !nearby.IsValid()) continue;
+                float distance = nearby.DistanceTo(Handler);
+                if (distance < bestDistance) { bestDistance = distance; best = nearby; }
             }
             return best;
         }

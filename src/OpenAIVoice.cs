@@ -139,11 +139,11 @@ namespace BriraRen.K9Sentinel
                 using (HttpResponseMessage response = await client.SendAsync(request).ConfigureAwait(false))
                 {
                     if (!response.IsSuccessStatusCode) throw new System.InvalidOperationException("Groq HTTP " + (int)response.StatusCode + " (check Groq key, rate limits, billing, or connectivity)");
-                    using (System.IO.Stream s = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                    using (System.IO.Stream body = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     {
                         System.Runtime.Serialization.Json.DataContractJsonSerializer serializer =
                             new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(TranscriptionResponse));
-                        TranscriptionResponse result = serializer.ReadObject(s) as TranscriptionResponse;
+                        TranscriptionResponse result = serializer.ReadObject(body) as TranscriptionResponse;
                         // A body that parses to nothing, or has no "text", gives an empty
                         // transcript rather than an error.
                         return result == null ? "" : (result.Text ?? "");

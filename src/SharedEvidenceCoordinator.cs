@@ -22,20 +22,20 @@ namespace BriraRen.K9Sentinel
             SharedVehicleEvidence record;
             if (records.TryGetValue(id, out record) && record.Plate == Plate(vehicle)) return record;
             records.Remove(id);
-            string[] ord = Tokens(config.SharedOrdinaryItems), nar = Tokens(config.SharedNarcoticsItems), other = Tokens(config.SharedOtherItems);
+            string[] ordinaryItems = Tokens(config.SharedOrdinaryItems), narcoticsItems = Tokens(config.SharedNarcoticsItems), otherItems = Tokens(config.SharedOtherItems);
             // Guarantees a non-empty pool, so the indexing below never touches an empty array.
-            if (ord.Length == 0) ord = new[] { "wallet" };
+            if (ordinaryItems.Length == 0) ordinaryItems = new[] { "wallet" };
             // Next(100) yields 0..99: a chance of 25 hits on 0..24 (25%), 0 never hits, 100 or
             // more always hits. With no narcotics items configured it never hits.
-            bool hit = nar.Length > 0 && random.Next(100) < config.SharedNarcoticsChancePercent;
+            bool hit = narcoticsItems.Length > 0 && random.Next(100) < config.SharedNarcoticsChancePercent;
             record = new SharedVehicleEvidence
             {
                 VehicleId = id,
                 RequestId = System.Guid.NewGuid().ToString("N"),
                 Plate = Plate(vehicle),
-                Driver = ord[random.Next(ord.Length)],
-                Passenger = ord[random.Next(ord.Length)],
-                Trunk = hit ? nar[random.Next(nar.Length)] : (other.Length > 0 ? other[random.Next(other.Length)] : ord[random.Next(ord.Length)]),
+                Driver = ordinaryItems[random.Next(ordinaryItems.Length)],
+                Passenger = ordinaryItems[random.Next(ordinaryItems.Length)],
+                Trunk = hit ? narcoticsItems[random.Next(narcoticsItems.Length)] : (otherItems.Length > 0 ? otherItems[random.Next(otherItems.Length)] : ordinaryItems[random.Next(ordinaryItems.Length)]),
                 ContainsNarcotics = hit,
                 AssignedAt = System.DateTime.UtcNow
             };
@@ -89,7 +89,7 @@ namespace BriraRen.K9Sentinel
             if (System.IO.File.Exists(ack)) System.IO.File.Delete(ack);
             // Values are Base64 so item text holding newlines or '=' cannot break the
             // one-key-per-line format.
-            string text = "K9SENTINELV1\nHandle=" + Enc(record.VehicleId) + "\nRequestId=" + Enc(record.RequestId) + "\nPlate=" + Enc(record.Plate) + "\nDriver=" + Enc(record.Driver) + "\nPassenger=" + Enc(record.Passenger) + "\nTrunk=" + Enc(record.Trunk) + "\nAssigned=" + record.AssignedAt.Ticks + "\n";
+            string text = "K9SENTINELV1\nHandle=" + Encode(record.VehicleId) + "\nRequestId=" + Encode(record.RequestId) + "\nPlate=" + Encode(record.Plate) + "\nDriver=" + Encode(record.Driver) + "\nPassenger=" + Encode(record.Passenger) + "\nTrunk=" + Encode(record.Trunk) + "\nAssigned=" + record.AssignedAt.Ticks + "\n";
             string temp = request + ".tmp";
             // Written to a temp file and then moved into place, so the request file only ever
             // appears complete. UTF-8 without BOM keeps the header line exactly K9SENTINELV1.
@@ -103,7 +103,7 @@ namespace BriraRen.K9Sentinel
         /// Keeps letters, digits and '-', so a GUID in "N" format passes through unchanged.
         /// </summary>
         private static string SafeName(string value) { return new string(value.Where(c => char.IsLetterOrDigit(c) || c == '-').ToArray()); }
-        private static string Enc(string s) { return System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s ?? "")); }
+        private static string Encode(string s) { return System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s ?? "")); }
         private static string[] Tokens(string s) { return (s ?? "").Split(new[] { '|' }, System.StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToArray(); }
     }
 }

@@ -368,9 +368,9 @@ namespace BriraRen.K9Sentinel
                 {
                     // 0 at the middle bar, near 1 at the ends. With 64 bars, index 0 gives 31.5 /
                     // 32 ≈ 0.98.
-                    double center = Math.Abs((index - (barCount - 1) * 0.5) / (barCount * 0.5));
+                    double distanceFromCenter = Math.Abs((index - (barCount - 1) * 0.5) / (barCount * 0.5));
                     // The 0.06 floor keeps end bars visible: 0.06^0.7 ≈ 0.14.
-                    double envelope = Math.Pow(Math.Max(0.06, 1.0 - center), 0.7);
+                    double envelope = Math.Pow(Math.Max(0.06, 1.0 - distanceFromCenter), 0.7);
                     double shimmer = 0.7 + 0.3 * Math.Sin(index * 0.92 + phase * 2.0) * Math.Sin(index * 0.37 - phase);
                     double target;
                     if (current == VoiceStage.Listening)
@@ -390,15 +390,15 @@ namespace BriraRen.K9Sentinel
                     // at 30 fps, 0.3 becomes 1 - 0.7² = 0.51.
                     float smoothing = 1f - (float)Math.Pow(1f - style.VoiceUISmoothing, delta * 60.0);
                     bars[index] += ((float)target - bars[index]) * smoothing;
-                    float height2 = Math.Max(3f * fitScale, maxBarHeight * bars[index]);
+                    float barHeight = Math.Max(3f * fitScale, maxBarHeight * bars[index]);
                     float x = startX + slot * index + (slot - barWidth) * 0.5f;
-                    float yTop = centerY - height2 * 0.5f;
-                    Rectangle(graphics, x - 2f * fitScale, yTop - 2f * fitScale, barWidth + 4f * fitScale, height2 + 4f * fitScale,
+                    float yTop = centerY - barHeight * 0.5f;
+                    Rectangle(graphics, x - 2f * fitScale, yTop - 2f * fitScale, barWidth + 4f * fitScale, barHeight + 4f * fitScale,
                         Color.FromArgb(36, style.VoiceUIColorR, style.VoiceUIColorG, style.VoiceUIColorB));
-                    Rectangle(graphics, x, yTop, barWidth, height2,
+                    Rectangle(graphics, x, yTop, barWidth, barHeight,
                         Color.FromArgb(225, style.VoiceUIColorR, style.VoiceUIColorG, style.VoiceUIColorB));
                     // A faint reflection drawn below each bar.
-                    Rectangle(graphics, x, centerY + height2 * 0.56f + 3f * fitScale, barWidth, height2 * 0.32f,
+                    Rectangle(graphics, x, centerY + barHeight * 0.56f + 3f * fitScale, barWidth, barHeight * 0.32f,
                         Color.FromArgb(38, style.VoiceUIColorR, style.VoiceUIColorG, style.VoiceUIColorB));
                 }
 
