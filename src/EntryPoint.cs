@@ -157,8 +157,8 @@ namespace BriraRen.K9Sentinel
             // Sampled on every poll while talking. The last ped and the last vehicle aimed at are
             // kept separately, and aiming at nothing later does not clear them.
             Entity aim = Game.LocalPlayer.GetFreeAimingTarget();
-            if (aim is Ped) selectedPed = (Ped)aim;
-            if (aim is Vehicle) selectedVehicle = (Vehicle)aim;
+            if (aim is Ped aimedPed) selectedPed = aimedPed;
+            if (aim is Vehicle aimedVehicle) selectedVehicle = aimedVehicle;
             if (recorder.Duration > settings.MaxRecordingSeconds) StopVoice();
           }
           if (!ptt && priorPTT && recorder.Recording) StopVoice();

@@ -123,13 +123,13 @@ namespace BriraRen.K9Sentinel
         private static string ToItemText(object value)
         {
             if (value == null) return "";
-            if (value is string) return (string)value;
+            if (value is string text) return text;
             System.Collections.IEnumerable enumerable = value as System.Collections.IEnumerable;
             if (enumerable != null)
             {
                 System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>();
                 // Only string items are kept; other element types are ignored.
-                foreach (object item in enumerable) if (item != null && item is string) parts.Add((string)item);
+                foreach (object item in enumerable) if (item is string itemText) parts.Add(itemText);
                 return string.Join(", ", parts);
             }
             // Values that are neither strings nor collections give "", and the caller skips them.

@@ -381,10 +381,10 @@ namespace BriraRen.K9Sentinel
             // This yields the current GameFiber for up to two seconds, so it must run inside a
             // fiber.
             for (DateTime loadDeadline = DateTime.UtcNow.AddSeconds(2);
-                 !(bool)NativeFunction.Natives.HAS_ANIM_DICT_LOADED<bool>(dict) && DateTime.UtcNow < loadDeadline;)
+                 !NativeFunction.Natives.HAS_ANIM_DICT_LOADED<bool>(dict) && DateTime.UtcNow < loadDeadline;)
                 GameFiber.Yield();
 
-            if ((bool)NativeFunction.Natives.HAS_ANIM_DICT_LOADED<bool>(dict))
+            if (NativeFunction.Natives.HAS_ANIM_DICT_LOADED<bool>(dict))
             {
                 // Sit and Down pass no duration and get flag 1. Bark's 2400 ms gets flag 0.
                 NativeFunction.Natives.TASK_PLAY_ANIM(dog, dict, animation,

@@ -98,7 +98,7 @@ namespace BriraRen.K9Sentinel
             System.IO.File.Move(temp, request);
         }
 
-        private static string Plate(Rage.Vehicle v) { try { return (string)Rage.Native.NativeFunction.Natives.GET_VEHICLE_NUMBER_PLATE_TEXT<string>(v) ?? ""; } catch { return ""; } }
+        private static string Plate(Rage.Vehicle v) { try { return Rage.Native.NativeFunction.Natives.GET_VEHICLE_NUMBER_PLATE_TEXT<string>(v) ?? ""; } catch { return ""; } }
         /// <summary>
         /// Keeps letters, digits and '-', so a GUID in "N" format passes through unchanged.
         /// </summary>
