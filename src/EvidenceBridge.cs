@@ -1,4 +1,12 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Microsoft.CSharp.RuntimeBinder;
+using Rage;
 
 namespace BriraRen.K9Sentinel
 {
@@ -10,8 +18,8 @@ namespace BriraRen.K9Sentinel
 
     internal sealed class StopThePedEvidenceBridge
     {
-        private readonly System.Collections.Generic.Dictionary<string, System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>>> getters =
-            new System.Collections.Generic.Dictionary<string, System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>>>(System.StringComparer.Ordinal);
+        private readonly Dictionary<string, CallSite<Func<CallSite, object, object>>> getters =
+            new Dictionary<string, CallSite<Func<CallSite, object, object>>>(StringComparer.Ordinal);
         private static readonly string[] CandidateKeys =
         {
             "VehicleSearchItems","vehicleSearchItems","SearchVehicleItems",
@@ -25,17 +33,17 @@ namespace BriraRen.K9Sentinel
         /// Unavailable means nothing could be read and no alert is given.
         /// NoNarcoticsInAvailableItems and ConfirmedNarcotics need at least one non-empty field.
         /// </summary>
-        internal EvidenceCheck CheckVehicle(Rage.Vehicle vehicle, Settings config)
+        internal EvidenceCheck CheckVehicle(Vehicle vehicle, Settings config)
         {
             EvidenceCheck result = new EvidenceCheck { Status = EvidenceStatus.Unavailable };
             if (!config.StopThePedEnabled || vehicle == null || !vehicle.IsValid()) return result;
             try
             {
                 if (config.PrepareSTPInventoryOnSniff) TryPrepareInventoryViaPublicStpMethod(vehicle, config.EvidenceDebugLog);
-                Rage.MetadataObject metadata = vehicle.Metadata as Rage.MetadataObject;
+                MetadataObject metadata = vehicle.Metadata as MetadataObject;
                 if (metadata == null) { Debug(config, "RPH metadata object unavailable."); return result; }
 
-                System.Collections.Generic.HashSet<string> keys = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+                HashSet<string> keys = new HashSet<string>(StringComparer.Ordinal);
                 // Ordinal set: keys differing only in case are tried separately, and duplicates
                 // from the three sources are read once.
                 foreach (string key in CandidateKeys) keys.Add(key);
@@ -48,7 +56,7 @@ namespace BriraRen.K9Sentinel
                     if ((lowerName.Contains("search") || lowerName.Contains("evidence")) && (lowerName.Contains("item") || lowerName.Contains("trunk") || lowerName.Contains("driver") || lowerName.Contains("passenger") || lowerName.Contains("inventory"))) keys.Add(name);
                 }
 
-                System.Collections.Generic.List<string> itemTexts = new System.Collections.Generic.List<string>();
+                List<string> itemTexts = new List<string>();
                 foreach (string key in keys)
                 {
                     object value;
@@ -66,7 +74,7 @@ namespace BriraRen.K9Sentinel
                 result.Status = ContainsConfirmedKeyword(itemTexts, config.NarcoticsKeywords) ? EvidenceStatus.ConfirmedNarcotics : EvidenceStatus.NoNarcoticsInAvailableItems;
                 return result;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Debug(config, "Evidence check failed safely: " + ex);
                 // A new result is returned so a partial field count from before the exception is
@@ -75,40 +83,40 @@ namespace BriraRen.K9Sentinel
             }
         }
 
-        private static System.Collections.Generic.IEnumerable<string> Split(string text)
+        private static IEnumerable<string> Split(string text)
         {
-            return (text ?? "").Split(new[] { ',', '|', ';' }, System.StringSplitOptions.RemoveEmptyEntries)
+            return (text ?? "").Split(new[] { ',', '|', ';' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(x => x.Trim()).Where(x => x.Length > 0);
         }
 
-        private static System.Collections.Generic.IEnumerable<string> PublicMetadataNames(Rage.MetadataObject metadata)
+        private static IEnumerable<string> PublicMetadataNames(MetadataObject metadata)
         {
             try
             {
                 // Member names come through reflection; any failure yields an empty list, leaving
                 // only the fixed and configured keys.
-                System.Reflection.MethodInfo method = metadata.GetType().GetMethod("GetDynamicMemberNames", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
+                MethodInfo method = metadata.GetType().GetMethod("GetDynamicMemberNames", BindingFlags.Instance | BindingFlags.Public, null, Type.EmptyTypes, null);
                 if (method == null) return new string[0];
-                System.Collections.Generic.IEnumerable<string> names = method.Invoke(metadata, null) as System.Collections.Generic.IEnumerable<string>;
+                IEnumerable<string> names = method.Invoke(metadata, null) as IEnumerable<string>;
                 return names == null ? new string[0] : names.ToArray();
             }
             catch { return new string[0]; }
         }
 
-        private bool TryRead(Rage.MetadataObject metadata, string key, out object value)
+        private bool TryRead(MetadataObject metadata, string key, out object value)
         {
             value = null;
             try
             {
-                System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>> getter;
+                CallSite<Func<CallSite, object, object>> getter;
                 // One dynamic call site is built per key and cached, so repeated sniffs reuse the
                 // binding.
                 if (!getters.TryGetValue(key, out getter))
                 {
-                    getter = System.Runtime.CompilerServices.CallSite<System.Func<System.Runtime.CompilerServices.CallSite, object, object>>.Create(
+                    getter = CallSite<Func<CallSite, object, object>>.Create(
                         Microsoft.CSharp.RuntimeBinder.Binder.GetMember(
-                            Microsoft.CSharp.RuntimeBinder.CSharpBinderFlags.None, key, typeof(StopThePedEvidenceBridge),
-                            new[] { Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null) }));
+                            CSharpBinderFlags.None, key, typeof(StopThePedEvidenceBridge),
+                            new[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
                     getters[key] = getter;
                 }
 
@@ -116,7 +124,7 @@ namespace BriraRen.K9Sentinel
                 // A null value counts as unreadable, the same as a missing member.
                 return value != null;
             }
-            catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { return false; }
+            catch (RuntimeBinderException) { return false; }
             catch { return false; }
         }
 
@@ -124,10 +132,10 @@ namespace BriraRen.K9Sentinel
         {
             if (value == null) return "";
             if (value is string text) return text;
-            System.Collections.IEnumerable enumerable = value as System.Collections.IEnumerable;
+            IEnumerable enumerable = value as IEnumerable;
             if (enumerable != null)
             {
-                System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>();
+                List<string> parts = new List<string>();
                 // Only string items are kept; other element types are ignored.
                 foreach (object item in enumerable) if (item is string itemText) parts.Add(itemText);
                 return string.Join(", ", parts);
@@ -136,7 +144,7 @@ namespace BriraRen.K9Sentinel
             return "";
         }
 
-        private static bool ContainsConfirmedKeyword(System.Collections.Generic.IEnumerable<string> itemTexts, string keywordList)
+        private static bool ContainsConfirmedKeyword(IEnumerable<string> itemTexts, string keywordList)
         {
             string[] keywords = Split(keywordList).Select(x => x.ToLowerInvariant()).ToArray();
             string negation = @"\b(no|without|negative|empty|odor|odour|smell|scent|residue|trace|traces|used|possibly|suspected|unknown|unidentified)\b";
@@ -144,21 +152,21 @@ namespace BriraRen.K9Sentinel
             {
                 // Tilde-wrapped formatting codes such as ~r~ are replaced by a space before
                 // matching.
-                string lowered = System.Text.RegularExpressions.Regex.Replace(raw, "~[a-zA-Z0-9]+~", " ").ToLowerInvariant();
-                string[] fields = lowered.Split(new[] { ',', ';', '\n', '\r', '|' }, System.StringSplitOptions.RemoveEmptyEntries);
+                string lowered = Regex.Replace(raw, "~[a-zA-Z0-9]+~", " ").ToLowerInvariant();
+                string[] fields = lowered.Split(new[] { ',', ';', '\n', '\r', '|' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string field in fields)
                 {
                     string entry = field.Trim();
                     if (entry.Length == 0) continue;
                     // Any negating word discards the whole field: "cocaine residue" is skipped,
                     // while "bag of cocaine" goes on to the keyword test.
-                    if (System.Text.RegularExpressions.Regex.IsMatch(entry, negation) || entry.Contains("not cocaine") || entry.Contains("not heroin")) continue;
+                    if (Regex.IsMatch(entry, negation) || entry.Contains("not cocaine") || entry.Contains("not heroin")) continue;
                     foreach (string keyword in keywords)
                     {
                         // A keyword must not touch other letters, so "crack" matches "crack pipe"
                         // but not "crackers". Digits next to it still match.
-                        string pattern = @"(?<![a-z])" + System.Text.RegularExpressions.Regex.Escape(keyword) + @"(?![a-z])";
-                        if (System.Text.RegularExpressions.Regex.IsMatch(entry, pattern)) return true;
+                        string pattern = @"(?<![a-z])" + Regex.Escape(keyword) + @"(?![a-z])";
+                        if (Regex.IsMatch(entry, pattern)) return true;
                     }
                 }
             }
@@ -166,22 +174,22 @@ namespace BriraRen.K9Sentinel
             return false;
         }
 
-        private static void TryPrepareInventoryViaPublicStpMethod(Rage.Vehicle vehicle, bool debug)
+        private static void TryPrepareInventoryViaPublicStpMethod(Vehicle vehicle, bool debug)
         {
             try
             {
                 // StopThePed is found by assembly name at run time, so it stays optional and no
                 // compile-time reference is needed.
-                System.Reflection.Assembly assembly = System.AppDomain.CurrentDomain.GetAssemblies()
-                    .FirstOrDefault(a => string.Equals(a.GetName().Name, "StopThePed", System.StringComparison.OrdinalIgnoreCase));
-                System.Type type = assembly == null ? null : assembly.GetType("StopThePed.API.Functions", false);
-                System.Reflection.MethodInfo method = type == null ? null : type.GetMethod("injectVehicleSearchItems", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, new[] { typeof(Rage.Vehicle) }, null);
+                Assembly assembly = AppDomain.CurrentDomain.GetAssemblies()
+                    .FirstOrDefault(a => string.Equals(a.GetName().Name, "StopThePed", StringComparison.OrdinalIgnoreCase));
+                Type type = assembly == null ? null : assembly.GetType("StopThePed.API.Functions", false);
+                MethodInfo method = type == null ? null : type.GetMethod("injectVehicleSearchItems", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(Vehicle) }, null);
                 if (method != null) method.Invoke(null, new object[] { vehicle });
-                else if (debug) Rage.Game.LogTrivial("[K9Sentinel Evidence] STP inventory injection API was not found or STP is not loaded.");
+                else if (debug) Game.LogTrivial("[K9Sentinel Evidence] STP inventory injection API was not found or STP is not loaded.");
             }
-            catch (System.Exception ex) { if (debug) Rage.Game.LogTrivial("[K9Sentinel Evidence] Optional STP inventory preparation failed: " + ex.Message); }
+            catch (Exception ex) { if (debug) Game.LogTrivial("[K9Sentinel Evidence] Optional STP inventory preparation failed: " + ex.Message); }
         }
 
-        private static void Debug(Settings config, string text) { if (config.EvidenceDebugLog) Rage.Game.LogTrivial("[K9Sentinel Evidence] " + text); }
+        private static void Debug(Settings config, string text) { if (config.EvidenceDebugLog) Game.LogTrivial("[K9Sentinel Evidence] " + text); }
     }
 }
